@@ -215,15 +215,6 @@ namespace ppiis
 
         static int installWebSite(string[] args)
         {
-            // Any existing site with this name and this product's CGI restriction entries are
-            // removed first, so a rerun does not add a second site or duplicate CGI entries. The
-            // return value is ignored, so a failed uninstall does not stop the install.
-            uninstallWebSite(args);            
-
-            ServerManager m = new ServerManager();
-
-            SiteCollection sites = m.Sites;
-
             byte[] cert_hash = new byte[20];
             string site_name = SITE_NAME;
 
@@ -261,6 +252,16 @@ namespace ppiis
 
                 cert_hash[i] = Convert.ToByte(hex, 16);
             }
+
+            // Any existing site with this name and this product's CGI restriction entries are
+            // removed once the arguments have been checked, so a rerun does not add a second site
+            // or duplicate CGI entries and bad arguments change nothing. The return value is
+            // ignored, so a failed uninstall does not stop the install.
+            uninstallWebSite(args);            
+
+            ServerManager m = new ServerManager();
+
+            SiteCollection sites = m.Sites;
 
             // The search starts at ID 3 and steps up past every ID already taken. With sites 1, 3
             // and 4 present it settles on 5. The whole collection is rescanned after each bump,
