@@ -172,7 +172,7 @@ namespace Microsoft.SharePoint
         internal SPUserToken(int userId) { UserId = userId; }
     }
 
-    public class SPBaseCollection<T> : IEnumerable<T>
+    public class SPBaseCollection<T> : IEnumerable<T> where T : class
     {
         protected readonly List<T> Items;
 
@@ -181,6 +181,17 @@ namespace Microsoft.SharePoint
         public int Count { get { return Items.Count; } }
 
         public T this[int index] { get { return Items[index]; } }
+
+        /// <summary>The first item that matches; none throws.</summary>
+        protected T Find(Func<T, bool> match, string missing)
+        {
+            T item = Items.FirstOrDefault(match);
+            if (item == null)
+            {
+                throw new ArgumentException(missing);
+            }
+            return item;
+        }
 
         public IEnumerator<T> GetEnumerator() { return Items.GetEnumerator(); }
 
@@ -270,18 +281,7 @@ namespace Microsoft.SharePoint
     {
         internal SPWebCollection(IEnumerable<SPWeb> webs) : base(webs) { }
 
-        public SPWeb this[Guid id]
-        {
-            get
-            {
-                SPWeb web = Items.FirstOrDefault(w => w.ID == id);
-                if (web == null)
-                {
-                    throw new FileNotFoundException("There is no web with the id " + id.ToString("B") + ".");
-                }
-                return web;
-            }
-        }
+        public SPWeb this[Guid id] { get { return Find(w => w.ID == id, "There is no web with the id " + id.ToString("B")); } }
     }
 
     public class SPWeb : IDisposable
@@ -377,15 +377,7 @@ namespace Microsoft.SharePoint
     {
         internal SPUserCollection(IEnumerable<SPUser> users) : base(users) { }
 
-        public SPUser GetByID(int id)
-        {
-            SPUser user = Items.FirstOrDefault(u => u.ID == id);
-            if (user == null)
-            {
-                throw new ArgumentException("User cannot be found: " + id);
-            }
-            return user;
-        }
+        public SPUser GetByID(int id) { return Find(u => u.ID == id, "User cannot be found: " + id); }
     }
 
     public class SPGroup
@@ -410,15 +402,7 @@ namespace Microsoft.SharePoint
     {
         internal SPGroupCollection(IEnumerable<SPGroup> groups) : base(groups) { }
 
-        public SPGroup GetByID(int id)
-        {
-            SPGroup group = Items.FirstOrDefault(g => g.ID == id);
-            if (group == null)
-            {
-                throw new ArgumentException("Group cannot be found: " + id);
-            }
-            return group;
-        }
+        public SPGroup GetByID(int id) { return Find(g => g.ID == id, "Group cannot be found: " + id); }
     }
 
     public enum SPListTemplateType { GenericList, DocumentLibrary, Links, PictureLibrary }
@@ -451,18 +435,7 @@ namespace Microsoft.SharePoint
     {
         internal SPListCollection(IEnumerable<SPList> lists) : base(lists) { }
 
-        public SPList this[Guid uniqueID]
-        {
-            get
-            {
-                SPList list = Items.FirstOrDefault(l => l.ID == uniqueID);
-                if (list == null)
-                {
-                    throw new ArgumentException("List does not exist: " + uniqueID.ToString("B"));
-                }
-                return list;
-            }
-        }
+        public SPList this[Guid uniqueID] { get { return Find(l => l.ID == uniqueID, "List does not exist: " + uniqueID.ToString("B")); } }
     }
 
     public enum SPFieldType { Text, Note, URL, Number, DateTime, Boolean, Choice }
