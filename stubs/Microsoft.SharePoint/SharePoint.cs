@@ -13,7 +13,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public enum SPServerRole { Invalid, WebFrontEnd, Application, SingleServer }
+    public enum SPServerRole { Invalid, WebFrontEnd, Application }
 
     public class SPFarm
     {
@@ -438,7 +438,7 @@ namespace Microsoft.SharePoint
         public SPList this[Guid uniqueID] { get { return Find(l => l.ID == uniqueID, "List does not exist: " + uniqueID.ToString("B")); } }
     }
 
-    public enum SPFieldType { Text, Note, URL, Number, DateTime, Boolean, Choice }
+    public enum SPFieldType { Text, Note, URL, Number, DateTime }
 
     public class SPField
     {
@@ -470,7 +470,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public enum SPEventReceiverType { ItemAdding, ItemUpdating, ItemDeleting, ItemAdded, ItemUpdated, FieldAdding, FieldUpdating }
+    public enum SPEventReceiverType { ItemAdding, ItemUpdating, ItemAdded }
 
     /// <summary>Live: it reads the list's receivers again on every call.</summary>
     public class SPEventReceiverDefinitionCollection
@@ -528,7 +528,7 @@ namespace Microsoft.SharePoint
     /// <summary>A file of a list; its content is kept in base64.</summary>
     public class SPFile
     {
-        public enum SPCheckOutStatus { None, ShortTerm, LongTerm }
+        public enum SPCheckOutStatus { None, LongTerm }
 
         private readonly SPWeb web;
         private readonly XmlElement element;
@@ -594,7 +594,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public enum SPEventReceiverStatus { Continue, CancelNoError, CancelWithError }
+    public enum SPEventReceiverStatus { Continue, CancelWithError }
 
     public class SPListItem
     {
