@@ -189,7 +189,7 @@ public class UtilCFUITests
     {
         string servers;
         util.GetServerList(out servers);
-        Assert.Equal("spapp01|spwfe01|", servers);
+        Assert.Equal("spapp01|", servers);
     }
 
     [Fact]

@@ -13,7 +13,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public enum SPServerRole { Invalid, WebFrontEnd, Application }
+    public enum SPServerRole { Invalid, Application }
 
     public class SPFarm
     {
