@@ -52,7 +52,10 @@ public class GacAssemblyDeployTests
     public void RemovesOneVersionsReceiversFromEveryList()
     {
         string farm = Farm.Fresh();
-        string output;
+        string output, unchanged = File.ReadAllText(farm);
+        Assert.Equal(1, Exe.Run("GacAssemblyDeploy.exe", "/R 3.0", out output, "SPFARM", farm));
+        Assert.Equal(unchanged, File.ReadAllText(farm));
+
         Exe.Run("GacAssemblyDeploy.exe", "/R 2.5", out output, "SPFARM", farm);
 
         Assert.Equal(new[] {

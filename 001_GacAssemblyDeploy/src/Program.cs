@@ -64,6 +64,11 @@ namespace GacAssemblyDeploy
                     {
 						EventReceiverAssembly = "AlmeZo.PortalProtect.hookWCUtility, Version=2.5.0.0, Culture=neutral, PublicKeyToken=3d25d8fff8a3665b";
 					}
+                    else if (args[1].CompareTo("2.0") != 0)
+                    {
+                        // Only versions 2.0 and 2.5 have receivers; any other version removes nothing.
+                        throw new ArgumentException("Unknown event receiver version: " + args[1]);
+                    }
 
                     // Echoes the full assembly name so the operator can see which version will be
                     // removed before any list is touched.
@@ -283,9 +288,9 @@ namespace GacAssemblyDeploy
             catch (Exception exception)
             {
                 // Any error outside the per-site handlers, including a failed GAC install or
-                // remove, is only printed. Main still returns normally, so the exit code does not
-                // show the failure.
+                // remove or an unknown receiver version, is printed and the exit code is 1.
                 Console.WriteLine(exception.Message);
+                Environment.ExitCode = 1;
             }
         }
     }
