@@ -27,7 +27,7 @@ namespace AlmeZo.PortalProtect.Utilities
         {
             // A null server name registers the source on the local computer.
             m_hEvtSrcHandle = utilUnmangedEventLog.RegisterEventSource(null, sEventSrcName);
-            if (m_hEvtSrcHandle == 0)
+            if (m_hEvtSrcHandle == IntPtr.Zero)
                 utilDebug.LogOpFail("Cannot register event source", "utilEventLog::utilEventLog()");
         }
 
@@ -48,7 +48,7 @@ namespace AlmeZo.PortalProtect.Utilities
             // deregisters the handle only once.
             if (!m_bIsDisposed)
             {
-                if (m_hEvtSrcHandle != 0)
+                if (m_hEvtSrcHandle != IntPtr.Zero)
                     utilUnmangedEventLog.DeregisterEventSource(m_hEvtSrcHandle);
 
                 m_bIsDisposed = true;
@@ -66,7 +66,7 @@ namespace AlmeZo.PortalProtect.Utilities
         {
             // A zero handle means registration failed in the constructor; the event is dropped and
             // only a debug trace records it.
-            if (m_hEvtSrcHandle != 0)
+            if (m_hEvtSrcHandle != IntPtr.Zero)
             {
                 const ushort EVENTLOG_ERROR_TYPE = 0x0001;
                 const ushort EVENTLOG_WARNING_TYPE = 0x0002;
@@ -123,22 +123,22 @@ namespace AlmeZo.PortalProtect.Utilities
 
             [DllImport("Advapi32", SetLastError = true, EntryPoint = "RegisterEventSource")]
             [SuppressUnmanagedCodeSecurity]
-            public static extern uint RegisterEventSource(string lpUNCServerName, string lpSourceName);
+            public static extern IntPtr RegisterEventSource(string lpUNCServerName, string lpSourceName);
 
             [DllImport("Advapi32", SetLastError = true, EntryPoint = "DeregisterEventSource")]
             [SuppressUnmanagedCodeSecurity]
-            public static extern bool DeregisterEventSource(uint hEventLog);
+            public static extern bool DeregisterEventSource(IntPtr hEventLog);
 
             [DllImport("Advapi32", SetLastError = true, EntryPoint = "ReportEvent")]
             [SuppressUnmanagedCodeSecurity]
-            public static extern bool ReportEvent(uint hEventLog, ushort wType, ushort wCategory, uint dwEventID, UIntPtr lpUserSid, ushort wNumStrings, uint dwDataSize, string[] strings, UIntPtr lpRawData);
+            public static extern bool ReportEvent(IntPtr hEventLog, ushort wType, ushort wCategory, uint dwEventID, UIntPtr lpUserSid, ushort wNumStrings, uint dwDataSize, string[] strings, UIntPtr lpRawData);
         }
         #endregion
         #endregion
 
         #region member variable
         private bool m_bIsDisposed;
-        private uint m_hEvtSrcHandle;
+        private IntPtr m_hEvtSrcHandle;
         #endregion
     }
 }

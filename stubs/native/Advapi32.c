@@ -1,7 +1,8 @@
 /* Stand-in for the Windows event log calls of Advapi32 (RegisterEventSource, ReportEvent and
    DeregisterEventSource) as utilEventLog declares them; strings come as UTF-8. Each source gets a
-   non-zero handle, and each reported event is appended as one line (source, type, event id in hex,
-   its strings) to the file named by the environment variable EVENTLOG, or to standard error. */
+   pointer-sized handle, the address of its slot, as a Windows HANDLE is. Each reported event is
+   appended as one line (source, type, event id in hex, its strings) to the file named by the
+   environment variable EVENTLOG, or to standard error. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -9,36 +10,36 @@
 
 #define MAX_SOURCES 64
 
-static char *sources[MAX_SOURCES]; /* handle h is sources[h - 1] */
+static char *sources[MAX_SOURCES]; /* a handle is the address of its slot */
 
-uint32_t RegisterEventSource(const char *server, const char *source)
+void *RegisterEventSource(const char *server, const char *source)
 {
-    uint32_t i;
+    int i;
     for (i = 0; i < MAX_SOURCES; i++) {
         if (sources[i] == NULL) {
             sources[i] = strdup(source != NULL ? source : "");
-            return i + 1;
+            return &sources[i];
         }
     }
-    return 0;
+    return NULL;
 }
 
-static char *source_of(uint32_t handle)
+static char *source_of(char **handle)
 {
-    return handle >= 1 && handle <= MAX_SOURCES ? sources[handle - 1] : NULL;
+    return handle >= sources && handle < sources + MAX_SOURCES ? *handle : NULL;
 }
 
-int DeregisterEventSource(uint32_t handle)
+int DeregisterEventSource(char **handle)
 {
     char *source = source_of(handle);
     if (source == NULL)
         return 0;
     free(source);
-    sources[handle - 1] = NULL;
+    *handle = NULL;
     return 1;
 }
 
-int ReportEvent(uint32_t handle, uint16_t type, uint16_t category, uint32_t eventId, void *userSid,
+int ReportEvent(char **handle, uint16_t type, uint16_t category, uint32_t eventId, void *userSid,
                 uint16_t numStrings, uint32_t dataSize, const char **strings, void *rawData)
 {
     const char *source = source_of(handle), *path = getenv("EVENTLOG");
