@@ -46,6 +46,7 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                                 Console.WriteLine("Currently logged in as: " + rootWeb.CurrentUser + ",ID:" + rootWeb.CurrentUser.ID.ToString() + "");
                                 SPUserToken Token = webSite.SystemAccount.UserToken;
                                 AdminID = (Int32)(rootWeb.CurrentUser.ID);
+                                webSite.Dispose();
                                 return true;
                             }
                         }
@@ -113,11 +114,13 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                                     {
                                         b_initForSkipkey = true;
                                         Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
-                                        Microsoft.Win32.RegistryKey PPkey = key.OpenSubKey(@"SOFTWARE\AlmeZo\PortalProtect\CurrentVersion", false);
-                                        // The default of 1 applies only when the key exists but
-                                        // the value does not; 1 means skip files last modified by
-                                        // the system account.
-                                        s_iSkipScanSPSystemAccount = (int)PPkey.GetValue("SkipScanSPSystemAccount", 1);
+                                        using (Microsoft.Win32.RegistryKey PPkey = key.OpenSubKey(@"SOFTWARE\AlmeZo\PortalProtect\CurrentVersion", false))
+                                        {
+                                            // The default of 1 applies when the key or the value
+                                            // is missing; 1 means skip files last modified by the
+                                            // system account.
+                                            s_iSkipScanSPSystemAccount = PPkey == null ? 1 : Convert.ToInt32(PPkey.GetValue("SkipScanSPSystemAccount", 1));
+                                        }
                                     }
                                     utilDebug.LogMsg("[TT-334875]s_iSkipScanSPSystemAccount=" + s_iSkipScanSPSystemAccount, "utilSharePointCSharp.cs");
 
@@ -219,11 +222,13 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                         using (SPWeb tempWeb = tempSite.OpenWeb())
                         {
                             SPFile targetFile = tempWeb.GetFile(url);
+                            // The file is updated before it goes to the recycle bin; once
+                            // there, it can no longer be updated.
+                            targetFile.Update();
                             // The recycle-bin item ID is returned as its 16-byte GUID form so the
                             // caller can find or restore the item later.
                             Guid delTrans = targetFile.Recycle();
                             delTransStr = delTrans.ToByteArray();
-                            targetFile.Update();
                         }
                     }
                 });
@@ -277,10 +282,19 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                             // The file is checked out before saving and checked in afterwards, so
                             // the cleaned content is stored as a new version with the comment
                             // below. A file that someone else has already checked out makes
-                            // CheckOut throw and the method returns false.
+                            // CheckOut throw and the method returns false; a failed save or
+                            // check-in undoes the checkout before the method returns false.
                             targetFile.CheckOut();
-                            targetFile.SaveBinary(content);
-                            targetFile.CheckIn("Cleanable Virus");
+                            try
+                            {
+                                targetFile.SaveBinary(content);
+                                targetFile.CheckIn("Cleanable Virus");
+                            }
+                            catch
+                            {
+                                targetFile.UndoCheckOut();
+                                throw;
+                            }
                             targetFile.Update();
                             // fileLength is used only in this log line; the saved size is whatever
                             // content holds.

@@ -579,7 +579,22 @@ namespace Microsoft.SharePoint
             Update();
         }
 
-        public void Update() { web.Site.File.Save(); }
+        /// <summary>Drops the checkout mark without checking the file in.</summary>
+        public void UndoCheckOut()
+        {
+            element.RemoveAttribute("CheckOut");
+            Update();
+        }
+
+        /// <summary>A file moved to the recycle bin can no longer be updated.</summary>
+        public void Update()
+        {
+            if (element.HasAttribute("RecycleBinItemId"))
+            {
+                throw new FileNotFoundException("The file " + Url + " is in the recycle bin.");
+            }
+            web.Site.File.Save();
+        }
 
         /// <summary>Moves the file into its site's recycle bin and returns the bin item's id.</summary>
         public Guid Recycle()
@@ -589,7 +604,7 @@ namespace Microsoft.SharePoint
                 ?? (XmlElement)web.Site.Element.AppendChild(element.OwnerDocument.CreateElement("RecycleBin"));
             element.SetAttribute("RecycleBinItemId", itemId.ToString("B"));
             bin.AppendChild(element);
-            Update();
+            web.Site.File.Save();
             return itemId;
         }
     }
