@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Security;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -714,20 +715,22 @@ namespace AlmeZo.PortalProtect.utilCFUI
                             spSiteTemp.Dispose();
                             break;
                         case 3: //SPLOCATION_TYPE_WEB:
-                            SPSite spSiteTemp3 = new SPSite(new Guid(firstGuid));
-                            SPWeb spWeb3 = spSiteTemp3.OpenWeb(new Guid(secondGuid));
-                            temp = spWeb3.Url.ToString();
-                            spWeb3.Dispose();
-                            spSiteTemp3.Dispose();
+                            using (SPSite spSiteTemp3 = new SPSite(new Guid(firstGuid)))
+                            {
+                                SPWeb spWeb3 = spSiteTemp3.OpenWeb(new Guid(secondGuid));
+                                temp = spWeb3.Url.ToString();
+                                spWeb3.Dispose();
+                            }
                             break;
                         case 4: //SPLOCATION_TYPE_WEB_END:
-                            SPSite spSiteTemp4 = new SPSite(new Guid(firstGuid));
-                            SPWeb spWeb4 = spSiteTemp4.OpenWeb(new Guid(secondGuid));
-                            // Type 4 is the default web node that the tree lists as "Default", so
-                            // the display name is given a "(default)" suffix.
-                            temp = spWeb4.Url.ToString() + "(default)";
-                            spWeb4.Dispose();
-                            spSiteTemp4.Dispose();
+                            using (SPSite spSiteTemp4 = new SPSite(new Guid(firstGuid)))
+                            {
+                                SPWeb spWeb4 = spSiteTemp4.OpenWeb(new Guid(secondGuid));
+                                // Type 4 is the default web node that the tree lists as "Default",
+                                // so the display name is given a "(default)" suffix.
+                                temp = spWeb4.Url.ToString() + "(default)";
+                                spWeb4.Dispose();
+                            }
                             break;
                         // An unknown type returns an empty string without logging.
                         default:
@@ -780,7 +783,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                             name = spWebDefault.Url + "(Default)";
                             temp += GetClientNode(text, guid, url, type, name, store);
 
-                            // Webs from this collection are not disposed here.
+                            // Each web from this collection is disposed once its node is written.
                             foreach (SPWeb spWeb in spWebDefault.Webs)
                             {
                                 text = spWeb.Name;
@@ -797,6 +800,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                     type = "Web";
                                 }
                                 temp += GetClientNode(text, guid, url, type, name, store);
+                                spWeb.Dispose();
                             }
                         }
                     }
@@ -856,6 +860,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                     type = "Web";
                                 }
                                 temp += GetClientNode(text, guid, url2, type, name, store);
+                                spSubWeb.Dispose();
                             }
                         }
                     }
@@ -888,6 +893,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                         {
                             temp += web.ID.ToString("B");
                             temp += ",";
+                            web.Dispose();
                         }
                     }
                 });
@@ -917,6 +923,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                     {
                         temp += site.ID.ToString("B");
                         temp += ",";
+                        site.Dispose();
                     }
                 });
             }
@@ -953,6 +960,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                         url2 = site.Url.ToString();
                         name = site.Url.ToString();
                         temp += GetClientNode(text, guid, url2, type, name, store);
+                        site.Dispose();
                     }
                 });
             }
@@ -1029,12 +1037,12 @@ namespace AlmeZo.PortalProtect.utilCFUI
         /// </summary>
         private string GetClientNode(string nodeText, string nodeId, string nodeGuid, string nodeType, string nodeDisplay, string nodeStore)
         {
-            return "<node id=\"" + nodeId + "\">" +
-              "<type>" + nodeType + "</type>" +
-              "<guid>" + nodeGuid + "</guid>" +
-              "<text>" + nodeText + "</text>" +
-              "<display>" + nodeDisplay + "</display>" +
-              "<store>" + nodeStore + "</store>" +
+            return "<node id=\"" + SecurityElement.Escape(nodeId) + "\">" +
+              "<type>" + SecurityElement.Escape(nodeType) + "</type>" +
+              "<guid>" + SecurityElement.Escape(nodeGuid) + "</guid>" +
+              "<text>" + SecurityElement.Escape(nodeText) + "</text>" +
+              "<display>" + SecurityElement.Escape(nodeDisplay) + "</display>" +
+              "<store>" + SecurityElement.Escape(nodeStore) + "</store>" +
               "</node>";
         }
 
@@ -1112,8 +1120,10 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                 {
                                     break;
                                 }
+                                web.Dispose();
                                 break;
                             }
+                            site.Dispose();
                             break;
                         }
                         break;
@@ -1155,8 +1165,10 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                 {
                                     break;
                                 }
+                                web.Dispose();
                                 break;
                             }
+                            site.Dispose();
                             break;
                         }
                         break;
