@@ -34,8 +34,14 @@ namespace AlmeZo.PortalProtect.hookWCUtility
       {
         if (web != null)
         {
-          ProcessWebEventHandler(web, isApply);
-          web.Dispose();
+          try
+          {
+            ProcessWebEventHandler(web, isApply);
+          }
+          finally
+          {
+            web.Dispose();
+          }
         }
       }
     }
