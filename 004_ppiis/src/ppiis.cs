@@ -241,8 +241,7 @@ namespace ppiis
             }
 
             // Each pair of hex characters becomes one byte, so "0A1B..." gives 0x0A, 0x1B and so
-            // on. A non-hex character makes Convert.ToByte throw here, outside the try block, so
-            // the program ends with an exception rather than returning -1.
+            // on. A non-hex character returns -1 like the other bad arguments.
             for (int i = 0; i < 20; i++)
             {
                 string hex = "";
@@ -250,7 +249,14 @@ namespace ppiis
                 hex += strCert[i * 2];
                 hex += strCert[i * 2 + 1];
 
-                cert_hash[i] = Convert.ToByte(hex, 16);
+                try
+                {
+                    cert_hash[i] = Convert.ToByte(hex, 16);
+                }
+                catch (FormatException)
+                {
+                    return -1;
+                }
             }
 
             // Any existing site with this name and this product's CGI restriction entries are
