@@ -325,7 +325,8 @@ namespace AlmeZo.PortalProtect.hookWCUtility
                   s_bPPScannerInitialized = true;
               }
 
-              s_iSkipScanSPSystemAccount = (int)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(s_strRegPPCurrentVersion, false).GetValue(s_strRegSkipScanSPSystemAccount, 1);
+              // A missing key or value reads as 1, so it cannot undo the scanner's initialization.
+              s_iSkipScanSPSystemAccount = Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + s_strRegPPCurrentVersion, s_strRegSkipScanSPSystemAccount, 1) ?? 1);
           }
           catch (Exception exp)
           {
