@@ -3,7 +3,6 @@ using System.EnterpriseServices;
 using System.EnterpriseServices.Internal;
 using System.Runtime.InteropServices;
 
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -107,7 +106,7 @@ namespace GacAssemblyDeploy
                                                         // splist.Update() alters curWeb.Lists, and
                                                         // enumerating it while updating would fail.
                                                         List<Guid> listIDs = new List<Guid>();
-                                                        //Store all list id (can not reuse essp.Lists since it will be changed by update action)
+                                                        //Store all list id (can not reuse curWeb.Lists since it will be changed by update action)
                                                         foreach (SPList list in curWeb.Lists)
                                                         {
                                                             if (list != null)
@@ -209,7 +208,7 @@ namespace GacAssemblyDeploy
                                                     if (curWeb != null)
                                                     {
                                                         List<Guid> listIDs = new List<Guid>();
-                                                        //Store all list id (can not reuse essp.Lists since it will be changed by update action)
+                                                        //Store all list id (can not reuse curWeb.Lists since it will be changed by update action)
                                                         foreach (SPList list in curWeb.Lists)
                                                         {
                                                             if (list != null)
