@@ -459,7 +459,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                     {
                         using (SPWeb web = site.OpenWeb())
                         {
-                            SPUser user = (SPUser)web.SiteUsers.GetByID(Int32.Parse(userId));
+                            SPUser user = web.SiteUsers.GetByID(Int32.Parse(userId));
                             temp = user.Name;
                         }
                     }
@@ -487,7 +487,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                     {
                         using (SPWeb web = site.OpenWeb())
                         {
-                            SPGroup group = (SPGroup)web.SiteGroups.GetByID(Int32.Parse(groupId));
+                            SPGroup group = web.SiteGroups.GetByID(Int32.Parse(groupId));
                             temp = group.Name;
                         }
                     }
@@ -561,7 +561,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                 // never a partial list.
                 temp = "";
             }
-            searchResult = temp; ;
+            searchResult = temp;
         }
 
         /// <summary>
@@ -585,8 +585,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                 {
                                     String displayName = group.Name;
                                     String id = group.ID.ToString();
-                                    String store = "";
-                                    store = String.Format("{0}{2}{1}{2}3", displayName, id, SEP_STR_ACCOUNT_INFO);
+                                    String store = String.Format("{0}{2}{1}{2}3", displayName, id, SEP_STR_ACCOUNT_INFO);
                                     temp += store;
                                     temp += SEP_STR_ACCOUNTS;
                                 }
@@ -601,7 +600,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                 utilDebug.LogException(ex, "CUtilSPCF::SearchSiteGroup");
                 temp = "";
             }
-            searchResult = temp; ;
+            searchResult = temp;
         }
 
         /// <summary>
@@ -643,9 +642,9 @@ namespace AlmeZo.PortalProtect.utilCFUI
                     // the route ends on the tree's root.
                     temp += "{9780C7CE-010F-45a7-AF03-44CB9327EFB4}";
                 }
-                catch (Exception eee)
+                catch (Exception ex)
                 {
-                    utilDebug.LogException(eee, "CUtilSPCF::GetSearchRouteByUrl");
+                    utilDebug.LogException(ex, "CUtilSPCF::GetSearchRouteByUrl");
                     temp = "";
                 }
             });
@@ -696,11 +695,11 @@ namespace AlmeZo.PortalProtect.utilCFUI
                 {
                     switch (type)
                     {
-                        case 0: //SPLOCATION_TYPE_FARM:
+                        case SPLOCATION_TYPE_FARM:
                             SPFarm spFarmLocal = SPFarm.Local;
                             temp = spFarmLocal.Name;
                             break;
-                        case 1: //SPLOCATION_TYPE_WEBAPPLICATION:
+                        case SPLOCATION_TYPE_WEBAPPLICATION:
                             SPWebApplication webApp = SPWebApplication.Lookup(new Uri(secondGuid));
                             // The name is returned only if the application found at the URL has
                             // the expected ID. Otherwise the result stays empty.
@@ -709,12 +708,12 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                 temp = webApp.DisplayName;
                             }
                             break;
-                        case 2: //SPLOCATION_TYPE_SITE:
+                        case SPLOCATION_TYPE_SITE:
                             SPSite spSiteTemp = new SPSite(new Guid(firstGuid));
                             temp = spSiteTemp.Url.ToString();
                             spSiteTemp.Dispose();
                             break;
-                        case 3: //SPLOCATION_TYPE_WEB:
+                        case SPLOCATION_TYPE_WEB:
                             using (SPSite spSiteTemp3 = new SPSite(new Guid(firstGuid)))
                             {
                                 SPWeb spWeb3 = spSiteTemp3.OpenWeb(new Guid(secondGuid));
@@ -722,7 +721,7 @@ namespace AlmeZo.PortalProtect.utilCFUI
                                 spWeb3.Dispose();
                             }
                             break;
-                        case 4: //SPLOCATION_TYPE_WEB_END:
+                        case SPLOCATION_TYPE_WEB_END:
                             using (SPSite spSiteTemp4 = new SPSite(new Guid(firstGuid)))
                             {
                                 SPWeb spWeb4 = spSiteTemp4.OpenWeb(new Guid(secondGuid));
