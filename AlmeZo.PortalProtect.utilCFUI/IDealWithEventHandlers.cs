@@ -76,10 +76,10 @@ namespace AlmeZo.PortalProtect.utilCFUI
         bool GetLoginName_WebGUID_Url_UserGroups(
               [In]string siteGUID,
               [In]int iUserID,
-              [In]string fileURl,
+              [In]string fileURL,
               [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string userLoginName,
               [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string webGUID,
-              [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string abosulteURL,
+              [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string absoluteURL,
               [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref StringBuilder userGroups);
         bool GetSPGroups(
               [In]string siteGUID,
@@ -96,8 +96,8 @@ namespace AlmeZo.PortalProtect.utilCFUI
               [In]string siteGUID,
               [In]int iUserID,
               [In]string fileURL,
-              [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string webGUID,
               [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string userLoginName,
+              [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string webGUID,
               [In, Out, MarshalAs(UnmanagedType.LPWStr)]ref string absoluteURL);
         bool GetUserLoginNameAndFileAbsURL(
               [In]string siteGUID,
