@@ -24,7 +24,7 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
         /// </summary>
         public bool SPGetSiteAdminUserID([MarshalAs(UnmanagedType.I4)]out Int32 AdminID)
         {
-            AdminID = (Int32)(-1);
+            AdminID = -1;
 
             try
             {
@@ -44,8 +44,7 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                             using (SPWeb rootWeb = tempSite.OpenWeb())
                             {
                                 Console.WriteLine("Currently logged in as: " + rootWeb.CurrentUser + ",ID:" + rootWeb.CurrentUser.ID.ToString() + "");
-                                SPUserToken Token = webSite.SystemAccount.UserToken;
-                                AdminID = (Int32)(rootWeb.CurrentUser.ID);
+                                AdminID = rootWeb.CurrentUser.ID;
                                 webSite.Dispose();
                                 return true;
                             }
