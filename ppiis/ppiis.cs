@@ -128,7 +128,7 @@ namespace ppiis
 
                 if (enable)
                 {
-                    locationPath = SITE_NAME + @"/PortalProtect";
+                    locationPath = SITE_NAME + APP_PP;
 
                     // While SSO is on, the main application's default page is bilogin.htm. The
                     // disable branch sets it back to login.htm.
@@ -167,7 +167,7 @@ namespace ppiis
                     config.RemoveLocationPath(SITE_NAME + APP_AUTO + @"/report-" + serverName);
 
 
-                    locationPath = SITE_NAME + @"/PortalProtect";
+                    locationPath = SITE_NAME + APP_PP;
 
                     setDefaultDoc(config, locationPath, "login.htm");
                 }
@@ -216,7 +216,6 @@ namespace ppiis
         static int installWebSite(string[] args)
         {
             byte[] cert_hash = new byte[20];
-            string site_name = SITE_NAME;
 
             int port;
             string serverName = args[1];
@@ -299,7 +298,7 @@ namespace ppiis
 
                 site.Id = siteID;
 
-                site.SetAttributeValue(@"name", site_name);
+                site.SetAttributeValue(@"name", SITE_NAME);
                 
 
                 site.ServerAutoStart = true;
@@ -365,7 +364,7 @@ namespace ppiis
 
                 // The location is "site name/app path", which matches how IIS keys <location>
                 // sections in applicationHost.config.
-                string locationPath = site_name + APP_PP;
+                string locationPath = SITE_NAME + APP_PP;
 
                 setDefaultDoc(config, locationPath, "login.htm");
                 
@@ -379,7 +378,7 @@ namespace ppiis
 
                 // The report directory gets Read only, so nothing in the report folder runs as
                 // script or CGI.
-                locationPath = site_name + @"/PortalProtect/report-" + serverName;
+                locationPath = SITE_NAME + APP_PP + @"/report-" + serverName;
 
                 handlersElement = config.GetSection(@"system.webServer/handlers", locationPath);
                 handlersElement[@"accessPolicy"] = @"Read";
@@ -429,7 +428,7 @@ namespace ppiis
             // productPath must already end with a backslash. The callers make sure of this before
             // calling.
             newObject["path"] = productPath + @"web\cgiDispatcher.exe";
-            newObject["allowed"] = (bool)true;
+            newObject["allowed"] = true;
             newObject["groupId"] = PRODUCT_SN;
             newObject["description"] = PRODUCT_SN;
 
@@ -437,7 +436,7 @@ namespace ppiis
 
             newObject = collectionElement.CreateElement();
             newObject["path"] = productPath + @"web\cgiCmdNotify.exe";
-            newObject["allowed"] = (bool)true;
+            newObject["allowed"] = true;
             newObject["groupId"] = PRODUCT_SN;
             newObject["description"] = PRODUCT_SN;
 
