@@ -68,30 +68,25 @@ namespace AlmeZo.PortalProtect.Utilities
             // only a debug trace records it.
             if (m_hEvtSrcHandle != IntPtr.Zero)
             {
-                const ushort EVENTLOG_ERROR_TYPE = 0x0001;
-                const ushort EVENTLOG_WARNING_TYPE = 0x0002;
-                const ushort EVENTLOG_INFORMATION_TYPE = 0x0004;
-                const uint EV_SEVERITY_CODE_MASK = 0xF0000000;
-
                 string[] messageArray = { sMessage };
-                ushort eventType = EVENTLOG_INFORMATION_TYPE;
+                ushort eventType = utilUnmangedEventLog.EVENTLOG_INFORMATION_TYPE;
 
                 // Only the top four bits decide the type. Example: 0xCFFF3001 & 0xF0000000 =
                 // 0xC0000000, an error; 0x8FFF3006 gives 0x80000000, a warning.
-                uint severityCode = eventID & EV_SEVERITY_CODE_MASK;
+                uint severityCode = eventID & utilUnmangedEventLog.EV_SEVERITY_CODE_MASK;
                 switch (severityCode)
                 {
                     // Any other top nibble, including 0x4 and 0x0, and IDs with customer or
                     // reserved bits set such as 0xE0000000, falls through to information.
                     case 0x80000000:
                         {
-                            eventType = EVENTLOG_WARNING_TYPE; // 0x2 Warning
+                            eventType = utilUnmangedEventLog.EVENTLOG_WARNING_TYPE; // 0x2 Warning
                             break;
                         }
 
                     case 0xC0000000:
                         {
-                            eventType = EVENTLOG_ERROR_TYPE; // 0x1 Error
+                            eventType = utilUnmangedEventLog.EVENTLOG_ERROR_TYPE; // 0x1 Error
                             break;
                         }
                 }
