@@ -309,8 +309,8 @@ namespace AlmeZo.PortalProtect.hookWCUtility
 
           try
           {
-              System.Type typeName = System.Type.GetTypeFromCLSID(s_clsidPPScanner);
-              s_PPScannerObj = Activator.CreateInstance(typeName);
+              System.Type scannerType = System.Type.GetTypeFromCLSID(s_clsidPPScanner);
+              s_PPScannerObj = Activator.CreateInstance(scannerType);
 
               int iInitResult = 0;
 
@@ -319,7 +319,7 @@ namespace AlmeZo.PortalProtect.hookWCUtility
               modifiers[0] = new ParameterModifier(1);
               modifiers[0][0] = true;
 
-              typeName.InvokeMember(s_strPPScannerInitMethodName, BindingFlags.InvokeMethod, null, s_PPScannerObj, InArgs, modifiers, null, null);
+              scannerType.InvokeMember(s_strPPScannerInitMethodName, BindingFlags.InvokeMethod, null, s_PPScannerObj, InArgs, modifiers, null, null);
               if (InArgs[0].ToString() == "1")
               {
                   s_bPPScannerInitialized = true;
@@ -507,11 +507,7 @@ namespace AlmeZo.PortalProtect.hookWCUtility
                                       // A URL field of a links list comes as "url, description"; join the parts with a space.
                                       if (list.BaseTemplate == SPListTemplateType.Links && enumSPFieldType == SPFieldType.URL)
                                       {
-                                          string ChangedString = strValue.Replace(", ", " ");
-                                          if (strValue != ChangedString)
-                                          {
-                                              strValue = ChangedString;
-                                          }
+                                          strValue = strValue.Replace(", ", " ");
                                       }
 
                                       strWCStream.Append(strValue);
