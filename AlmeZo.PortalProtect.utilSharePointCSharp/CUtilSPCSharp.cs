@@ -152,7 +152,7 @@ namespace AlmeZo.PortalProtect.utilSharePointCSharp
                                     // Only files that are not checked out are read, so content is
                                     // never taken from a document that someone is currently
                                     // editing.
-                                    if (targetFile.CheckOutStatus == 0)//none
+                                    if (targetFile.CheckOutStatus == SPFile.SPCheckOutStatus.None)
                                     {
                                         fileContent = targetFile.OpenBinary();
 
